@@ -187,7 +187,7 @@ namespace XCD_NanoCommander
 
        
         // Look for the available serial ports and takes the first one that responds to a command
-        private void FindSerialPort()
+        public void FindSerialPort()
         {
             port = new SerialPort();
             // Find all the serial ports on this controller
@@ -243,11 +243,9 @@ namespace XCD_NanoCommander
             {
                 port = new SerialPort(comname, 115200);
                 port.DataBits = 8;
-                port.DiscardNull = false;
                 port.DtrEnable = false;
                 port.Handshake = Handshake.None;
                 port.Parity = Parity.None;
-                port.ReceivedBytesThreshold = 1;
                 port.StopBits = System.IO.Ports.StopBits.One;
                 port.ReadBufferSize = 4096;
                 port.WriteBufferSize = 2048;
@@ -346,10 +344,9 @@ namespace XCD_NanoCommander
         {
 
             if (port == null) return null;
-            // The fixed 20-byte frame holds the command byte plus 19 parameter bytes. For example,
-            // "assign" with seven I16/F32 pairs needs 1 + 7*6 = 43 bytes, and typed parameters
-            // past the limit throw out of range.
-            byte[] serialcom = new byte[20];
+            // The 50-byte frame holds the command byte plus the longest parameter list of the
+            // table: "assign" with seven I16/F32 pairs needs 1 + 7*6 = 43 bytes.
+            byte[] serialcom = new byte[50];
             /* Prepare the command */
             serialcom[0] = command;
             int parind = 1;

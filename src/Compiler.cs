@@ -96,8 +96,8 @@ namespace XCD_NanoCommander
 
         public static string[] flagNames = new string[]
         {
-                "IO_0", "IO_1", "IO_2", "IO_3", "IO_4", "IO_5", "IO_7",
-                "IO_8", "S_QUEUE", "S_MOVE", "S_BUSY", "S_IND", "S_HOME"
+                "IO_0", "IO_1", "IO_2", "IO_3", "IO_4", "IO_5", "IO_6",
+                "IO_7", "S_QUEUE", "S_MOVE", "S_BUSY", "S_IND", "S_HOME"
         };
 
         // variables tags
@@ -274,9 +274,9 @@ namespace XCD_NanoCommander
             LineNumber();
 
             Compile1();  // compile program
-            // Compile1 only returns before the end of input when it meets a top-level ELSE or END
-            // with no IF, FOR or WHILE that owns it.
-            if (cP < nP) CompileError(LexId == ELSE_ID ? "Unexpected ELSE" : "Unexpected END");
+            // Compile1 only returns with LexId set to ELSE or END when it meets a top-level ELSE or
+            // END with no IF, FOR or WHILE that owns it, the last word of the text included.
+            if (LexId == END_ID || LexId == ELSE_ID) CompileError(LexId == ELSE_ID ? "Unexpected ELSE" : "Unexpected END");
 
             // Image layout: a 32-byte header, then code, then the label table aligned to 2 bytes,
             // then the constants aligned to 4 bytes. Example: with 37 code bytes, 3 labels and 2
@@ -527,7 +527,7 @@ namespace XCD_NanoCommander
                     continue;
                 }
 
-                if (i == 0)
+                if (i == 0 && cP < nP && Prog[cP] != '\n' && Prog[cP] != '\r')
                 {
                     // A quoted first argument is embedded inline in the code after a Skip opcode,
                     // one byte per character, and it is not pushed on the stack. That is why it is
@@ -642,9 +642,7 @@ namespace XCD_NanoCommander
         {
             int s = cS;
             Lex1 = GetWord();
-            // Prog[cP] throws instead of reporting an error when the FOR line ends right after the
-            // variable name.
-            if (!(Prog[cP] == '=')) CompileError("'=' expected");
+            if (!(cP < nP && Prog[cP] == '=')) CompileError("'=' expected");
             Vars Var = FindVar(Lex1);
             if (Var < Vars.UserVars || Var >= Vars.Flags)
                 CompileError("Only user variable can be used in FOR operator");
