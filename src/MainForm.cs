@@ -87,8 +87,8 @@ namespace XCD_NanoCommander
             }
             catch (Exception x)
             {
-                if (x.Data["Line"] is int line) SelectLine(line);
                 MessageBox.Show(x.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                if (x.Data["Line"] is int line) SelectLine(line);
             }
         }
 
