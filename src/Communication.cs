@@ -690,12 +690,13 @@ namespace XCD_NanoCommander
             }
             catch (Exception x)
             {
+                reply = null;
                 Cursor.Current = cc;
                 if (!Thread.CurrentThread.IsBackground)
                     MessageBox.Show(x.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
             }
             // The timeout and cursor are put back after a failure as well, since the catch does
-            // not rethrow. The last chunk's reply is returned, or null if the first chunk fails.
+            // not rethrow. The last chunk's reply is returned, or null if any chunk fails.
             port.ReadTimeout = timeout;
             Cursor.Current = cc;
             return (reply);
