@@ -469,7 +469,6 @@ namespace XCD_NanoCommander
         // Reads a number of controller variables
         public void ReadVars(Int16[] VarId,ref float[] Vals,int Ind,int Count, ErrorOption Mess)
         {
-            byte chunksize = 10;
             try
             {
                 int remain = Count;
@@ -481,7 +480,7 @@ namespace XCD_NanoCommander
                 // to Ind+Count.
                 for (int iVarId = Ind; remain > 0; iVarId += n, remain -= n)
                 {
-                    n = remain < chunksize ? remain : chunksize;
+                    n = remain < VARREAD_CHUNK ? remain : VARREAD_CHUNK;
                     Buffer.BlockCopy(VarId, iVarId * 2, message, 1, n * 2);
                     byte[] reply = ExecuteCommand(message, (byte)(2*n+1));
                     if(reply.Length < 2+4*n) throw new InvalidOperationException("Cannot read variables");
@@ -505,7 +504,6 @@ namespace XCD_NanoCommander
         // Reads a number of controller variables, as an array
         public float[] ReadVars(Int16[] VarId, int Ind, int Count, ErrorOption Mess)
         {
-            byte chunksize = 10;
             try
             {
                 int remain = Count;
@@ -515,7 +513,7 @@ namespace XCD_NanoCommander
                 message[0] = (byte)Command.Report;
                 for (int iVarId = Ind; remain > 0; iVarId += n, remain -= n)
                 {
-                    n = remain < chunksize ? remain : chunksize;
+                    n = remain < VARREAD_CHUNK ? remain : VARREAD_CHUNK;
                     Buffer.BlockCopy(VarId, iVarId * 2, message, 1, n * 2);
                     byte[] reply = ExecuteCommand(message, (byte)(2 * n + 1));
                     if (reply.Length < 2 + 4 * n) throw new InvalidOperationException("Cannot read variables");
@@ -551,7 +549,6 @@ namespace XCD_NanoCommander
         // Writes a number of variables at once
         public void WriteVars(Int16[] VarId,int iId, float[] Vals,int iVals,int Count)
         {
-            byte chunksize = 7;
             try
             {
                 int remain = Count;
@@ -562,7 +559,7 @@ namespace XCD_NanoCommander
                 // are neither checked nor returned; failures only show a message.
                 for (int iby = iId, iby2 = iVals; remain > 0; remain -= n)
                 {
-                    n = remain < chunksize ? remain : chunksize;
+                    n = remain < VARWRITE_CHUNK ? remain : VARWRITE_CHUNK;
                     for (int i = 0, j = 1; i < n; iby += 1, iby2 += 1, i += 1, j += 6)
                     {
                         Buffer.BlockCopy(VarId, iby * 2, message, j + 0, 2);
@@ -591,8 +588,8 @@ namespace XCD_NanoCommander
             // under 256*40 bytes.
             for (byte n = 0; remain > 0; iChunk++, remain -= n)
             {
-                n = remain > 40 ? (byte)40 : (byte)remain;
-                WriteProgram(Prog, iChunk, iChunk * 40, n);
+                n = remain > PROG_CHUNK ? PROG_CHUNK : (byte)remain;
+                WriteProgram(Prog, iChunk, iChunk * PROG_CHUNK, n);
             }
           }
         private void WriteProgram(byte[] Prog,byte Chunk,int Offset,byte Count)
@@ -613,21 +610,21 @@ namespace XCD_NanoCommander
                 // without a message.
                 if (ExecuteCommand((byte)Command.ValidateProgram, 0, null, false) == null)
                     return (null);
-                byte[] chunk = new byte[40];
-                ReadProgram(ref chunk, (byte)0, 0, 40);
+                byte[] chunk = new byte[PROG_CHUNK];
+                ReadProgram(ref chunk, 0, 0, PROG_CHUNK);
                 // The total program length is taken from the 16-bit field at offset 16 of the
                 // first chunk. This assumes that chunk returned at least 18 bytes.
                 int progLength = BitConverter.ToInt16(chunk, 16);
                 // number of chunks to download
                 byte[] prog = new byte[progLength];
-                byte Count = progLength > 40 ? (byte)40 : (byte)progLength;
+                byte Count = progLength > PROG_CHUNK ? PROG_CHUNK : (byte)progLength;
                 Buffer.BlockCopy(chunk, 0, prog, 0, Count);
                 progLength -= Count;
                 byte iChunk;
                 for (iChunk = 1; progLength > 0; iChunk++, progLength -= Count)
                 {
-                    Count = progLength > 40 ? (byte)40 : (byte)progLength;
-                    ReadProgram(ref  prog, iChunk, iChunk * 40, Count);
+                    Count = progLength > PROG_CHUNK ? PROG_CHUNK : (byte)progLength;
+                    ReadProgram(ref  prog, iChunk, iChunk * PROG_CHUNK, Count);
                 }
                 return (prog);
             }
@@ -671,7 +668,7 @@ namespace XCD_NanoCommander
             Cursor cc = Cursor.Current;
             // The 5000 ms table timeout for writeflash is set here, because these chunks go
             // straight through the raw ExecuteCommand, which never reads the table.
-            if (ComTable[52].Timeout != 0)
+            if (ComTable[(int)Command.WriteFlash].Timeout != 0)
             {
                 port.ReadTimeout = ComTable[(int)Command.WriteFlash].Timeout;
 
@@ -684,8 +681,8 @@ namespace XCD_NanoCommander
                 byte Count = 0;
                 for (; remain > 0; iChunk++, remain -= Count)
                 {
-                    Count = remain > 40 ? (byte)40 : (byte)remain;
-                    reply = WriteFlash(FlashArea, iChunk, Content, iChunk * 40, Count);
+                    Count = remain > FLASH_CHUNK ? FLASH_CHUNK : (byte)remain;
+                    reply = WriteFlash(FlashArea, iChunk, Content, iChunk * FLASH_CHUNK, Count);
                 }
             }
             catch (Exception x)
@@ -718,21 +715,21 @@ namespace XCD_NanoCommander
         {
             try
             {
-                byte[] chunk = new byte[40];
-                ReadFlash(FlashArea, 0, ref chunk, 0, 40);
+                byte[] chunk = new byte[FLASH_CHUNK];
+                ReadFlash(FlashArea, 0, ref chunk, 0, FLASH_CHUNK);
                 // The content length is taken from the 16-bit field at offset 6 of chunk 0.
                 // Lengths over 8192 are treated as invalid and give null.
                 UInt16 contentLength = BitConverter.ToUInt16(chunk, 6);
                 if (contentLength > 8192) return (null);
                 byte[] content = new byte[contentLength];
-                byte Count = contentLength > 40 ? (byte)40 : (byte)contentLength;
+                byte Count = contentLength > FLASH_CHUNK ? FLASH_CHUNK : (byte)contentLength;
                 Buffer.BlockCopy(chunk, 0, content, 0, Count);
                 contentLength -= Count;
                 byte iChunk;
                 for (iChunk = 1; contentLength > 0; iChunk++, contentLength -= Count)
                 {
-                    Count = contentLength > 40 ? (byte)40 : (byte)contentLength;
-                    ReadFlash(FlashArea, iChunk, ref  content, iChunk * 40, Count);
+                    Count = contentLength > FLASH_CHUNK ? FLASH_CHUNK : (byte)contentLength;
+                    ReadFlash(FlashArea, iChunk, ref  content, iChunk * FLASH_CHUNK, Count);
                 }
                 return (content);
             }
