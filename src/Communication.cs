@@ -310,7 +310,7 @@ namespace XCD_NanoCommander
                     for (byte j = 0; j < count; j++)
                     {
                         buffer[j] = (byte)port.ReadByte();
-                    };
+                    }
                     return buffer;
                 }
                 catch
@@ -395,10 +395,9 @@ namespace XCD_NanoCommander
         {
             /*execute command*/
             byte[] serialcom = new byte[1] {(byte)Command.Info};
-            byte[] reply;
-            reply = ExecuteCommand(serialcom, 1);
+            byte[] reply = ExecuteCommand(serialcom, 1);
             // The 12-byte minimum covers the last field read, Application at bytes 10 and 11.
-            if (reply.Length < 12) throw new InvalidOperationException("Operation failed"); ;
+            if (reply.Length < 12) throw new InvalidOperationException("Operation failed");
             Serial = 0;
             for (int i = 0; i <= 3; i++)
             {
@@ -417,15 +416,12 @@ namespace XCD_NanoCommander
         // Execute a command, giving bytecodes, axis number, parameters, type of parameters
         public byte[] ExecuteCommand(byte command, byte axis, double[] parameters, bool DisplayErrorMessages)
         {
-            DateTime dt = DateTime.Now;
-            DateTime dte = new DateTime();
             try
             {
                 // Out-of-range or "invalid" bytecodes take the parameter types of entry 0. The
                 // original bytecode is still the one sent.
                 byte cmd = command < ComTable.Length && ComTable[command].ComTxt != "invalid" ? command : (byte)0;
                 byte[] reply = ExecuteCommand(command, axis, parameters, ComTable[cmd].ParamType);
-                dte = DateTime.Now;
                 if (reply == null) return (null);
                 // Byte 1 of a reply carries the status. A value of 2 is reported as a failed
                 // command, and every reply is assumed to be at least 2 bytes long.
@@ -434,7 +430,6 @@ namespace XCD_NanoCommander
             }
             catch (Exception x)
             {
-                dte = DateTime.Now;
                 if (DisplayErrorMessages && !Thread.CurrentThread.IsBackground)
                     MessageBox.Show(x.Message, "Error",MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 return (null);
@@ -452,9 +447,7 @@ namespace XCD_NanoCommander
         // Reads a controller variable
         public float ReadVar(Int16 VarId)
         {
-            int com = (int)Command.Report;
-            int axis = 0;
-            byte[] reply = ExecuteCommand((byte)com, (byte)axis, new double[] { VarId }, false);
+            byte[] reply = ExecuteCommand((byte)Command.Report, 0, new double[] { VarId }, false);
             if (reply == null) throw new InvalidOperationException("Operation failed");
             if (reply.Length < 6) throw new InvalidOperationException("Operation failed");
             // The value starts after the 2-byte reply header, so a 6-byte reply gives exactly one
@@ -541,9 +534,7 @@ namespace XCD_NanoCommander
         // Writes a variable
         public void WriteVar(Int16 VarId,float Val)
         {
-            int com = (int)Command.Assign;
-            int axis = 0;
-            byte[] reply = ExecuteCommand((byte)com, (byte)axis,new double[]{VarId,Val} , true);
+            ExecuteCommand((byte)Command.Assign, 0,new double[]{VarId,Val} , true);
         }
 
         // Writes a number of variables at once
@@ -565,7 +556,7 @@ namespace XCD_NanoCommander
                         Buffer.BlockCopy(VarId, iby * 2, message, j + 0, 2);
                         Buffer.BlockCopy(Vals, iby2 * 4, message, j + 2, 4);
                     }
-                    byte[] reply = ExecuteCommand(message, (byte)(6 * n + 1));
+                    ExecuteCommand(message, (byte)(6 * n + 1));
                 }
             }
             catch (Exception x)
@@ -628,7 +619,7 @@ namespace XCD_NanoCommander
                 }
                 return (prog);
             }
-            catch (Exception x)
+            catch (Exception)
             {
                 return (null);
             }
@@ -656,7 +647,7 @@ namespace XCD_NanoCommander
         // Commands controller flash erasing
         public byte[] EraseFlash(byte FlashArea)
         {
-            return (ExecuteCommand((byte)Command.EraseFlash, 0, new double[] { I2cAddr, (byte)'Y', (byte)FlashArea}, true));
+            return (ExecuteCommand((byte)Command.EraseFlash, 0, new double[] { I2cAddr, (byte)'Y', FlashArea}, true));
 
         }
 
