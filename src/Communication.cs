@@ -175,11 +175,11 @@ namespace XCD_NanoCommander
         {
             while (true)
             {
-                byte cmd = (byte)port.ReadByte();
-                while (cmd == RS_SYNC1)
+                byte received = (byte)port.ReadByte();
+                while (received == RS_SYNC1)
                 {
-                    cmd = (byte)port.ReadByte();
-                    if (cmd == RS_SYNC2) return;
+                    received = (byte)port.ReadByte();
+                    if (received == RS_SYNC2) return;
 
                 }
             }
@@ -548,13 +548,13 @@ namespace XCD_NanoCommander
                 message[0] = (byte)Command.Assign;
                 // Seven id/value pairs of 6 bytes each make 43 payload bytes per frame. Replies
                 // are neither checked nor returned; failures only show a message.
-                for (int iby = iId, iby2 = iVals; remain > 0; remain -= n)
+                for (int iVarId = iId, iVal = iVals; remain > 0; remain -= n)
                 {
                     n = remain < VARWRITE_CHUNK ? remain : VARWRITE_CHUNK;
-                    for (int i = 0, j = 1; i < n; iby += 1, iby2 += 1, i += 1, j += 6)
+                    for (int i = 0, j = 1; i < n; iVarId += 1, iVal += 1, i += 1, j += 6)
                     {
-                        Buffer.BlockCopy(VarId, iby * 2, message, j + 0, 2);
-                        Buffer.BlockCopy(Vals, iby2 * 4, message, j + 2, 4);
+                        Buffer.BlockCopy(VarId, iVarId * 2, message, j + 0, 2);
+                        Buffer.BlockCopy(Vals, iVal * 4, message, j + 2, 4);
                     }
                     ExecuteCommand(message, (byte)(6 * n + 1));
                 }
