@@ -137,14 +137,14 @@ namespace XCD_NanoCommander
         };
 
         // commands table
-        public struct ComDe
+        public struct ComDesc
         {
             public string Name;
             public short Id;
             public short nArgs;
             public short nMandatoryArgs; // number of mandatory arguments
 
-            public ComDe(string aName, short aId, short anArgs, short anMandatoryArgs)
+            public ComDesc(string aName, short aId, short anArgs, short anMandatoryArgs)
             {
                 Name = aName;
                 Id = aId;
@@ -229,13 +229,13 @@ namespace XCD_NanoCommander
 
         public static string[] ControlWords = new string[] { "if", "else", "end", "for", "to", "step", "while", "set" };
 
-        public static ComDe[] ComTable = new ComDe[]
+        public static ComDesc[] ComTable = new ComDesc[]
         {
-                new ComDe("moveto", 0, 1, 1), new ComDe("move", 1, 1, 1), new ComDe("home", 2, 4, 1), new ComDe("delay", 3, 1, 1),
-                new ComDe("setposition", 4, 1, 1), new ComDe("openloop", 5, 1, 1), new ComDe("velocityloop", 6, 1, 1),
-                new ComDe("nmove", 7, 1, 1), new ComDe("nhome", 8, 4, 1), new ComDe("kill", 9, 0, 0),
-                new ComDe("enable", 10, 0, 0), new ComDe("disable", 11, 0, 0), new ComDe("config", 12, 8, 2),
-                new ComDe("log", 13, 11, 1), new ComDe("pause", 14, 0, 0), new ComDe("ppi", 15, 3, 0)
+                new ComDesc("moveto", 0, 1, 1), new ComDesc("move", 1, 1, 1), new ComDesc("home", 2, 4, 1), new ComDesc("delay", 3, 1, 1),
+                new ComDesc("setposition", 4, 1, 1), new ComDesc("openloop", 5, 1, 1), new ComDesc("velocityloop", 6, 1, 1),
+                new ComDesc("nmove", 7, 1, 1), new ComDesc("nhome", 8, 4, 1), new ComDesc("kill", 9, 0, 0),
+                new ComDesc("enable", 10, 0, 0), new ComDesc("disable", 11, 0, 0), new ComDesc("config", 12, 8, 2),
+                new ComDesc("log", 13, 11, 1), new ComDesc("pause", 14, 0, 0), new ComDesc("ppi", 15, 3, 0)
         };
 
         static string Prog;
