@@ -323,8 +323,7 @@ namespace XCD_NanoCommander
                 }
                 else
                 {
-                    int i = FindCom(Lex1);
-                    LexId = i;
+                    LexId = FindCom(Lex1);
                     if (LexId == IF_ID)
                     {
                         Condition();
@@ -482,7 +481,7 @@ namespace XCD_NanoCommander
                 try
                 {
                     byte id = Convert.ToByte(S.Substring(1));
-                    if (id < (int)Vars.nUserVars) return (Vars)(Vars.UserVars + id);
+                    if (id < (int)Vars.nUserVars) return Vars.UserVars + id;
                 }
                 catch { }
             }
@@ -492,7 +491,7 @@ namespace XCD_NanoCommander
             if (S.IndexOf('_') >= 0)
             {
                 int k = Array.IndexOf(flagNames, S);
-                if (k >= 0) return (Vars)(Vars.Flags + (byte)k);
+                if (k >= 0) return Vars.Flags + (byte)k;
             }
 
             // IndexOf returns -1 when the name is not found, and that matches Vars.Unknown.
@@ -558,7 +557,7 @@ namespace XCD_NanoCommander
             // number of values that were pushed on the stack.
             Code.Add((byte)IMC.Call);
             Code.Add((byte)k);
-            Code.Add((byte)10);
+            Code.Add(10);
             Code.Add((byte)(N - s));
         }
 
@@ -909,9 +908,9 @@ namespace XCD_NanoCommander
 
         static void PushConst(float C)
         {
-            // Identical floats share one slot in the constant table. NaN never matches under
-            // IndexOf, so each missing argument adds a new NaN entry. The index is a single byte,
-            // so only 256 distinct slots can be addressed.
+            // Identical floats share one slot in the constant table. IndexOf compares with Equals,
+            // which matches NaN, so all missing arguments share one NaN entry. The index is a
+            // single byte, so only 256 distinct slots can be addressed.
             int k = Const.IndexOf(C);
             if (k < 0)
             {
